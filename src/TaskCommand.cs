@@ -220,7 +220,7 @@ class TaskCommand
     IntPtr capOut=IntPtr.Zero,grants=IntPtr.Zero;
     uint capOutCount=0,grantCount=0;
     try {
-      string request=Console.In.ReadToEnd(); if(request.Length>4194304) throw new Exception("Sandbox request too large"); var r=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(request);
+      string request=Console.In.ReadToEnd(); if(request.Length>4194304) throw new Exception("Sandbox request too large"); var r=new JavaScriptSerializer{MaxJsonLength=4194304}.Deserialize<Dictionary<string,object>>(request);
       if(r.ContainsKey("sweep")) return Sweep((string)r["leaseDirectory"]);
       Check(DeriveCapabilitySidsFromName("BraroVio.ScientificRuntime.Read",out capOut,out capOutCount,out grants,out grantCount));
       // Exactly one capability SID is expected. The code reads only the first entry.
