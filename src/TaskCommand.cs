@@ -217,15 +217,15 @@ class TaskCommand
     var cleanupRoots=new Dictionary<string,bool>();
     string leasePath=null;
     SecurityIdentifier sidIdentifier=null;
-    IntPtr capOut=IntPtr.Zero,grants=IntPtr.Zero;
-    uint capOutCount=0,grantCount=0;
+    IntPtr groups=IntPtr.Zero,capabilities=IntPtr.Zero;
+    uint groupCount=0,capabilityCount=0;
     try {
       string request=Console.In.ReadToEnd(); if(request.Length>4194304) throw new Exception("Sandbox request too large"); var r=new JavaScriptSerializer{MaxJsonLength=4194304}.Deserialize<Dictionary<string,object>>(request);
       if(r.ContainsKey("sweep")) return Sweep((string)r["leaseDirectory"]);
-      Check(DeriveCapabilitySidsFromName("BraroVio.ScientificRuntime.Read",out capOut,out capOutCount,out grants,out grantCount));
+      Check(DeriveCapabilitySidsFromName("BraroVio.ScientificRuntime.Read",out groups,out groupCount,out capabilities,out capabilityCount));
       // Exactly one capability SID is expected. The code reads only the first entry.
-      if(grantCount!=1) throw new Exception("Unexpected runtime capability count");
-      IntPtr runtimeSid=Marshal.ReadIntPtr(grants);
+      if(capabilityCount!=1) throw new Exception("Unexpected runtime capability count");
+      IntPtr runtimeSid=Marshal.ReadIntPtr(capabilities);
       if(r.ContainsKey("provisionRuntime") && (bool)r["provisionRuntime"]) {
         foreach(object p in (System.Collections.IEnumerable)r["runtimeRoots"]) {
           string root=Path.GetFullPath((string)p);
@@ -353,7 +353,7 @@ class TaskCommand
       if(sid!=IntPtr.Zero) FreeSid(sid);
       // DeriveCapabilitySidsFromName allocates every SID separately, as well as both arrays, so
       // each entry is freed before the array that holds it.
-      foreach(var allocation in new[]{Tuple.Create(capOut,capOutCount),Tuple.Create(grants,grantCount)}) if(allocation.Item1!=IntPtr.Zero) { for(int n=0;n<(long)allocation.Item2;n++) LocalFree(Marshal.ReadIntPtr(allocation.Item1,n*IntPtr.Size)); LocalFree(allocation.Item1); }
+      foreach(var allocation in new[]{Tuple.Create(groups,groupCount),Tuple.Create(capabilities,capabilityCount)}) if(allocation.Item1!=IntPtr.Zero) { for(int n=0;n<(long)allocation.Item2;n++) LocalFree(Marshal.ReadIntPtr(allocation.Item1,n*IntPtr.Size)); LocalFree(allocation.Item1); }
     }
   }
 }
