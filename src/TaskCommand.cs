@@ -119,7 +119,7 @@ class TaskCommand
     IntPtr sid=IntPtr.Zero; bool clean=true;
     try {
       Marshal.ThrowExceptionForHR(DeriveAppContainerSidFromAppContainerName(name,out sid));
-      SecurityIdentifier owner=new SecurityIdentifier(sid);
+      SecurityIdentifier containerSid=new SecurityIdentifier(sid);
       foreach(var root in roots) {
         try {
           // A missing root counts as clean, so a deleted task directory does not block profile
@@ -128,7 +128,7 @@ class TaskCommand
           // A root that has turned into a link is never touched, and the profile is kept so it can
           // be retried.
           if((File.GetAttributes(root.Key)&FileAttributes.ReparsePoint)!=0) { clean=false; continue; }
-          Grant(root.Key,owner,root.Value,true);
+          Grant(root.Key,containerSid,root.Value,true);
         } catch { clean=false; }
       }
       if(DeleteAppContainerProfile(name)<0) clean=false;
@@ -216,7 +216,7 @@ class TaskCommand
     var opened=new List<IntPtr>();
     var cleanupRoots=new Dictionary<string,bool>();
     string leasePath=null;
-    SecurityIdentifier sidIdentifier=null;
+    SecurityIdentifier containerSid=null;
     IntPtr groups=IntPtr.Zero,capabilities=IntPtr.Zero;
     uint groupCount=0,capabilityCount=0;
     try {
@@ -233,14 +233,14 @@ class TaskCommand
           // A path equal to its drive root is refused, so the ACL of a whole volume is never
           // changed.
           if(root.TrimEnd('\\')==Path.GetPathRoot(root).TrimEnd('\\')) throw new Exception("Cannot grant an entire drive");
-          SecurityIdentifier runtimeOwner=new SecurityIdentifier(runtimeSid);
+          SecurityIdentifier runtimeCapability=new SecurityIdentifier(runtimeSid);
           var existing=Directory.GetAccessControl(root).GetAccessRules(true,true,typeof(SecurityIdentifier));
           bool granted=false;
           foreach(FileSystemAccessRule rule in existing)
-            if(rule.IdentityReference.Equals(runtimeOwner) && rule.AccessControlType==AccessControlType.Allow && (rule.FileSystemRights&FileSystemRights.ReadAndExecute)==FileSystemRights.ReadAndExecute) granted=true;
+            if(rule.IdentityReference.Equals(runtimeCapability) && rule.AccessControlType==AccessControlType.Allow && (rule.FileSystemRights&FileSystemRights.ReadAndExecute)==FileSystemRights.ReadAndExecute) granted=true;
           // The grant is skipped when an Allow rule with read and execute already exists for the
           // runtime capability, so repeated provisioning does not pile up rules.
-          if(!granted) { NoLinks(root,0,false); Grant(root,runtimeOwner,false,false); }
+          if(!granted) { NoLinks(root,0,false); Grant(root,runtimeCapability,false,false); }
         }
         return 0;
       }
@@ -263,8 +263,8 @@ class TaskCommand
       // Sweep a record of which roots to revoke. Ticks are UTC ticks, and Sweep reads them back
       // with new DateTime.
       File.WriteAllText(leasePath,new JavaScriptSerializer().Serialize(new { name=name, pid=Process.GetCurrentProcess().Id, createdAt=DateTime.UtcNow.Ticks, roots=cleanupRoots }));
-      Marshal.ThrowExceptionForHR(CreateAppContainerProfile(name,name,"BraroVio task command",IntPtr.Zero,0,out sid)); sidIdentifier=new SecurityIdentifier(sid);
-      foreach(var root in cleanupRoots) Grant(root.Key,sidIdentifier,root.Value,false);
+      Marshal.ThrowExceptionForHR(CreateAppContainerProfile(name,name,"BraroVio task command",IntPtr.Zero,0,out sid)); containerSid=new SecurityIdentifier(sid);
+      foreach(var root in cleanupRoots) Grant(root.Key,containerSid,root.Value,false);
       // Enter the kill-on-close job before the initial thread resumes so
       // the whole child tree is impossible to create outside the sandbox.
       job=CreateJobObject(IntPtr.Zero,null);
@@ -282,8 +282,8 @@ class TaskCommand
       IntPtr size=IntPtr.Zero; InitializeProcThreadAttributeList(IntPtr.Zero,2,0,ref size); list=Marshal.AllocHGlobal(size); Check(InitializeProcThreadAttributeList(list,2,0,ref size));
       // 0x4 marks the capability SID as enabled. Without it the runtime roots granted to that
       // capability stay unreadable.
-      SIDATTRIBUTE principal=new SIDATTRIBUTE{sid=runtimeSid,attributes=0x4};
-      capsIn=Marshal.AllocHGlobal(Marshal.SizeOf(principal)); Marshal.StructureToPtr(principal,capsIn,false);
+      SIDATTRIBUTE capability=new SIDATTRIBUTE{sid=runtimeSid,attributes=0x4};
+      capsIn=Marshal.AllocHGlobal(Marshal.SizeOf(capability)); Marshal.StructureToPtr(capability,capsIn,false);
       CAPS caps=new CAPS{sid=sid,capabilities=capsIn,count=1};
       capsData=Marshal.AllocHGlobal(Marshal.SizeOf(caps)); Marshal.StructureToPtr(caps,capsData,false);
       // 0x00020009 attaches the security capabilities. The child runs in the new AppContainer and
