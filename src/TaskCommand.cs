@@ -353,7 +353,7 @@ class TaskCommand
       if(sid!=IntPtr.Zero) FreeSid(sid);
       // DeriveCapabilitySidsFromName allocates every SID separately, as well as both arrays, so
       // each entry is freed before the array that holds it.
-      foreach(var allocation in new[]{Tuple.Create(groups,groupCount),Tuple.Create(capabilities,capabilityCount)}) if(allocation.Item1!=IntPtr.Zero) { for(int n=0;n<(long)allocation.Item2;n++) LocalFree(Marshal.ReadIntPtr(allocation.Item1,n*IntPtr.Size)); LocalFree(allocation.Item1); }
+      foreach(var allocation in new[]{Tuple.Create(groups,groupCount),Tuple.Create(capabilities,capabilityCount)}) if(allocation.Item1!=IntPtr.Zero) { for(int n=0;n<allocation.Item2;n++) LocalFree(Marshal.ReadIntPtr(allocation.Item1,n*IntPtr.Size)); LocalFree(allocation.Item1); }
     }
   }
 }
